@@ -13,6 +13,7 @@ using CyveLia.Datafeed.MD;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
+using LogLevel = NLog.LogLevel;
 using System.Diagnostics;
 using System.Threading;
 using System.Text;
@@ -279,7 +280,7 @@ namespace BQList
         internal bool subscribe(string topic, FEConsumer.SnapshotMode snapMode)
         {
             // DataMode.BATCH is recommended and is the default if datamode is not specified.
-            return subscribe(topic, snapMode, FEConsumer.DataMode.BATCH);
+            return subscribe(topic, snapMode, FEConsumer.DataMode.DELAYED);
         }
 
         /// <summary>
@@ -423,7 +424,7 @@ namespace BQList
                     }
 
                     var snapMode = (mainWindow.snapCheckBox.IsChecked.GetValueOrDefault(false)) ?
-                        FEConsumer.SnapshotMode.Yes : FEConsumer.SnapshotMode.No;
+                        FEConsumer.SnapshotMode.REQUIRE_SNAPSHOT : FEConsumer.SnapshotMode.NO_SNAPSHOT;
 
                     while (!sr.EndOfStream)
                     {
@@ -449,28 +450,28 @@ namespace BQList
             {
                 switch(fld.type)
                 {
-                    case CyveLia.Datafeed.Field.TYPE_INT:
+                    case BroadcastFieldType.INT:
                         var tmpInt = msg.GetInt(fldid);
                         return tmpInt.ToString();
-                    case CyveLia.Datafeed.Field.TYPE_INT64:
+                    case BroadcastFieldType.INT64:
                         var tmpInt64 = msg.GetInt64(fldid);
                         return tmpInt64.ToString();
-                    case CyveLia.Datafeed.Field.TYPE_FLOAT:
+                    case BroadcastFieldType.FLOAT:
                         var tmpFloat = msg.GetFloat(fldid);
                         return tmpFloat.ToString();
-                    case CyveLia.Datafeed.Field.TYPE_DOUBLE:
+                    case BroadcastFieldType.DOUBLE:
                         var tmpDouble = msg.GetDouble(fldid);
                         return tmpDouble.ToString();
-                    case CyveLia.Datafeed.Field.TYPE_STRING:
+                    case BroadcastFieldType.STRING:
                         var tmpString = msg.GetString(fldid);
                         return tmpString;
-                    case CyveLia.Datafeed.Field.TYPE_DATETIME:
+                    case BroadcastFieldType.EPOCH_NSEC:
                         var tmpDatetime = msg.GetEpochNS(fldid);
                         return tmpDatetime.GetEpochInMilliseconds().ToString();
-                    case CyveLia.Datafeed.Field.TYPE_CHAR:
+                    case BroadcastFieldType.CHAR:
                         var tmpChar = msg.GetChar(fldid);
                         return tmpChar.ToString();
-                    case CyveLia.Datafeed.Field.TYPE_BUFFER:
+                    case BroadcastFieldType.BUFFER:
                         var tmpBuff = msg.GetBuffer(fldid);
                         return Encoding.UTF8.GetString(tmpBuff, 0, tmpBuff.Length);
                     default:

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using CyveLia.Datafeed.MD;
+using DateTime = System.DateTime;
 
 
 namespace CyveLia.Datafeed
@@ -296,6 +297,7 @@ namespace CyveLia.Datafeed
                 {
                     throw new BroadcastToolkitException("Set call for NotifyQueueMessageLimit property failed");
                 }
+                NotifyQueue<ToolkitMessageHandle>.SetNotifyQueueMessageLimit(value);
             }
         }
 
@@ -329,6 +331,7 @@ namespace CyveLia.Datafeed
                 {
                     throw new BroadcastToolkitException("Set call for NotifyQueueTimeLimitMS property failed");
                 }
+                NotifyQueue<ToolkitMessageHandle>.SetNotifyQueueTimeLimitMS(value);
             }
         }
 

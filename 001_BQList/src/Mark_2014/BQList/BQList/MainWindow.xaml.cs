@@ -207,7 +207,7 @@ namespace BQList
         writeRegistry(TOPIC_COMBOBOX_REGKEY, ticker, TOPIC_COMBOBOX_MAX_REGISTRY);
 
         var snapMode = (snapCheckBox.IsChecked.HasValue == true && snapCheckBox.IsChecked.Value == true) ?
-          FEConsumer.SnapshotMode.Snapshot : FEConsumer.SnapshotMode.Streaming;
+          FEConsumer.SnapshotMode.REQUIRE_SNAPSHOT : FEConsumer.SnapshotMode.NO_SNAPSHOT;
 
         var dataMode = (FEConsumer.DataMode)dataModeComboBox.SelectedIndex;
 

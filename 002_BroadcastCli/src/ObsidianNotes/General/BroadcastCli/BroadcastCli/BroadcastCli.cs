@@ -13,6 +13,8 @@ using CommandLine.Text;
 using CyveLia.Datafeed;
 using CyveLia.Datafeed.MD;
 using MD = CyveLia.Datafeed.MD;
+using DateTime = System.DateTime;
+using Error = CyveLia.Datafeed.Error;
 
 namespace BroadcastCli
 {
@@ -216,11 +218,11 @@ class BroadcastCli
 					PrintSuggestHelp();
 					break;
 				}
-				FEConsumer.SnapshotMode snapMode = FEConsumer.SnapshotMode.NotRequired;
-				FEConsumer.DataMode dataMode = FEConsumer.DataMode.Delayed;
+				FEConsumer.SnapshotMode snapMode = FEConsumer.SnapshotMode.NO_SNAPSHOT;
+				FEConsumer.DataMode dataMode = FEConsumer.DataMode.DELAYED;
 				if (command.Length > 2 && EqualsIgnoreCase(command[2], "true"))
 				{
-					snapMode = FEConsumer.SnapshotMode.Required;
+					snapMode = FEConsumer.SnapshotMode.REQUIRE_SNAPSHOT;
 				}
 				if (command.Length > 3)
 				{
@@ -476,17 +478,17 @@ class BroadcastCli
 		case "realtime":
 		case "rt":
 		case "r":
-			return FEConsumer.DataMode.RealTime;
+			return FEConsumer.DataMode.REALTIME;
 		case "delayed":
 		case "dl":
 		case "d":
-			return FEConsumer.DataMode.Delayed;
+			return FEConsumer.DataMode.DELAYED;
 		case "canned":
 		case "c":
-			return FEConsumer.DataMode.Canned;
+			return FEConsumer.DataMode.CANNED;
 		default:
-			Console.WriteLine("DataMode argument \"" + mode + "\" not recognized, using default (" + Enum.GetName(typeof(FEConsumer.DataMode), FEConsumer.DataMode.Delayed) + ")");
-			return FEConsumer.DataMode.Delayed;
+			Console.WriteLine("DataMode argument \"" + mode + "\" not recognized, using default (" + Enum.GetName(typeof(FEConsumer.DataMode), FEConsumer.DataMode.DELAYED) + ")");
+			return FEConsumer.DataMode.DELAYED;
 		}
 	}
 
@@ -508,7 +510,7 @@ class BroadcastCli
 					{
 						Console.WriteLine(string.Format("Gap for {0}, latest seq = {1}, previous seq = {2}", topic, currentSeq, previousSeq));
 					}
-					Interlocked.Add(ref mGapsCount, (currentSeq - previousSeq + 1));
+					Interlocked.Add(ref mGapsCount, (currentSeq - previousSeq - 1));
 				}
 			}
 			mSequenceMap[topic] = currentSeq;
@@ -869,7 +871,7 @@ class BroadcastCli
 				return;
 			}
 			Socket recoveryFd;
-			err = mConsumer.RegisterCallback(prefix, OnRecoveryMessage, FEConsumer.DataSource.Recovery, out recoveryFd);
+			err = mConsumer.RegisterCallback(prefix, OnRecoveryMessage, FEConsumer.DataSource.RECOVERY, out recoveryFd);
 			if (err != Error.NoError)
 			{
 				Console.WriteLine("Failed to register recovery callback " + prefix + ": " + err.Description);
@@ -1353,7 +1355,7 @@ class BroadcastCli
 			Options options = parsed.Value;
 			if (options.Help)
 			{
-				Console.WriteLine(HelpText.AutoBuild(parsed, 80));
+				Console.WriteLine(HelpText.AutoBuild(parsed, h => h, e => e, false, 80));
 				return;
 			}
 
