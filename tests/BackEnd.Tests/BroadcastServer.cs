@@ -11,10 +11,10 @@ sealed class BroadcastServer : IDisposable
 
     readonly Process mProcess;
 
-    public BroadcastServer()
+    public BroadcastServer(string interval = "0.05")
     {
         var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { Path.Combine(Stubs, "broadcast_server.py"), "--port", "0", "--interval", "0.05" })
+        foreach (var arg in new[] { Path.Combine(Stubs, "broadcast_server.py"), "--port", "0", "--interval", interval })
         {
             start.ArgumentList.Add(arg);
         }

@@ -11,7 +11,7 @@ public class CliSessionTests
 
         var output = Cli.Run($"create 1 1; {server.Authenticate}; connect; login; subscribe AAPL-USA true; sleep 1; " +
                              "is_subscribed AAPL-USA; stats_once; unsubscribe AAPL-USA; is_subscribed AAPL-USA; disconnect; destroy; quit",
-                             "-c", "-m", "-s", "0", "-d", "AAPL");
+                             "-c", "-m", "-i", "-d", "AAPL");
 
         Assert.Contains("Creating dispatch thread for topics starting with \"AAPL\"", output);
         Assert.Contains("Creating dispatch thread for topics starting with \"\"", output);
@@ -25,7 +25,7 @@ public class CliSessionTests
         Assert.Contains("BID: 231.5\n", output);
         Assert.Contains("MESSAGE_TYPE: T", output);
         Assert.Contains("Subscribed to AAPL-USA: True", output);
-        Assert.Matches(@"tmsgs: \[ *[1-9]\d*\][^\n]*\n(> )?Topic = AAPL-USA", output);
+        Assert.Matches(@"tmsgs: \[ *[1-9]\d*\]", output);
         Assert.Contains("Unsubscribed from AAPL-USA", output);
         Assert.Contains("Subscribed to AAPL-USA: False", output);
         Assert.Contains("Disconnected successfully", output);
@@ -34,11 +34,34 @@ public class CliSessionTests
     }
 
     [Fact]
+    public void StatsPrintEverySecondUntilCtrlC()
+    {
+        using var server = new BroadcastServer();
+
+        var output = Cli.Run($"create 1 1; {server.Authenticate}; connect; login; subscribe MSFT-USA; stats; unsubscribe MSFT-USA; quit",
+                             new[] { "-c" }, "tmsgs:");
+
+        Assert.Matches(@"tmsgs: \[ *\d+\] msg/sec: \[ *\d+\] tgaps: \[ *0\] gaps/sec: \[ *0\] Mb/sec: \[ *\d+\] avg Mb/sec: \[ *\d+\] lat: \[ *\d+\] hw: \[ *\d+\]", output);
+        Assert.Contains("Unsubscribed from MSFT-USA", output);
+    }
+
+    [Fact]
+    public void StatsPrintTheSlowestMessageOverTheThreshold()
+    {
+        using var server = new BroadcastServer("0.01");
+
+        var output = Cli.Run($"create 1 1; {server.Authenticate}; connect; login; subscribe MSFT-USA; sleep 1; stats_once; sleep 1; stats_once; quit",
+                             "-c", "-s", "0");
+
+        Assert.Matches(@"tmsgs: \[ *[1-9]\d*\][^\n]*\n(> )?Topic = MSFT-USA\nTime Received = \d+\n", output);
+    }
+
+    [Fact]
     public void GapsInTheSequenceArePrintedAndCountedOncePerMissingMessage()
     {
         using var server = new BroadcastServer();
 
-        var output = Cli.Run($"create 1 1; {server.Authenticate}; connect; login; subscribe VOD-LON; sleep 1; unsubscribe VOD-LON; stats_once; quit", "-c", "-g");
+        var output = Cli.Run($"create 1 1; {server.Authenticate}; connect; login; subscribe VOD-LON; sleep 1; unsubscribe VOD-LON; sleep 1; stats_once; quit", "-c", "-g");
 
         var gaps = Regex.Matches(output, "Gap for VOD-LON, latest seq = 5, previous seq = 2").Count;
         Assert.True(gaps > 0, output);

@@ -100,6 +100,15 @@ public class ConsumerTests
     }
 
     [Fact]
+    public void LogFileThatCannotBeOpenedIsReported()
+    {
+        var err = FEConsumer.LogOpen(Path.Combine(BroadcastServer.Stubs, "no-such-folder", "client.log"), true);
+
+        Assert.Equal(Error.ErrorCode.FE_E_RESOURCE, err.Code);
+        Assert.Contains("no-such-folder", err.Description);
+    }
+
+    [Fact]
     public void SilentServerIsDroppedAfterTheHeartbeatTimeout()
     {
         using var server = new BroadcastServer();
@@ -111,11 +120,12 @@ public class ConsumerTests
 
         server.Signal("STOP");
         Event lost = null;
-        while ((lost == null || lost.Type != Event.EventType.CONNECTION_CHANGED) && events.TryTake(out lost, Wait))
+        while (lost == null && events.TryTake(out var e, Wait))
         {
+            lost = e.Type == Event.EventType.CONNECTION_CHANGED && e.GetValue("Connected") == "false" ? e : null;
         }
 
-        Assert.Equal("false", lost?.GetValue("Connected"));
+        Assert.NotNull(lost);
         Assert.False(consumer.Connected);
         Assert.Equal(Error.ErrorCode.FE_E_INVAL, consumer.Subscribe("AAPL-USA", FEConsumer.SnapshotMode.NO_SNAPSHOT, FEConsumer.DataMode.DELAYED).Code);
     }
