@@ -353,6 +353,7 @@ namespace CyveLia.Datafeed
             bool result;
             if (!FEConsumer_is_subscribed(mImpl, ref t, out result))
             {
+                Marshal.FreeHGlobal(t.ptr);
                 throw new BroadcastToolkitException("IsSubscribed call for topic \"" + topic + "\" failed");
             }
             Marshal.FreeHGlobal(t.ptr);
@@ -437,10 +438,7 @@ namespace CyveLia.Datafeed
             var c = wrapString(counter);
             var p = wrapString(path);
             IntPtr err;
-            if (!FEConsumer_authenticate(mImpl, ref h, ref u, ref s, ref d, ref k, ref c, ref p, forceInput, out err))
-            {
-                throw new BroadcastToolkitException("Authenticate call (with serial) failed");
-            }
+            bool succeeded = FEConsumer_authenticate(mImpl, ref h, ref u, ref s, ref d, ref k, ref c, ref p, forceInput, out err);
             Marshal.FreeHGlobal(h.ptr);
             Marshal.FreeHGlobal(u.ptr);
             Marshal.FreeHGlobal(s.ptr);
@@ -448,6 +446,10 @@ namespace CyveLia.Datafeed
             Marshal.FreeHGlobal(k.ptr);
             Marshal.FreeHGlobal(c.ptr);
             Marshal.FreeHGlobal(p.ptr);
+            if (!succeeded)
+            {
+                throw new BroadcastToolkitException("Authenticate call (with serial) failed");
+            }
             return new Error(err);
         }
 
@@ -460,16 +462,17 @@ namespace CyveLia.Datafeed
             var c = wrapString(counter);
             var p = wrapString(path);
             IntPtr err;
-            if (!FEConsumer_authenticate_no_serial(mImpl, ref h, ref u, ref d, ref k, ref c, ref p, forceInput, out err))
-            {
-                throw new BroadcastToolkitException("Authenticate call (without serial) failed");
-            }
+            bool succeeded = FEConsumer_authenticate_no_serial(mImpl, ref h, ref u, ref d, ref k, ref c, ref p, forceInput, out err);
             Marshal.FreeHGlobal(h.ptr);
             Marshal.FreeHGlobal(u.ptr);
             Marshal.FreeHGlobal(d.ptr);
             Marshal.FreeHGlobal(k.ptr);
             Marshal.FreeHGlobal(c.ptr);
             Marshal.FreeHGlobal(p.ptr);
+            if (!succeeded)
+            {
+                throw new BroadcastToolkitException("Authenticate call (without serial) failed");
+            }
             Error er = new Error(err);
             return er;
         }
@@ -520,6 +523,7 @@ namespace CyveLia.Datafeed
             IntPtr err;
             if (!FEConsumer_subscribe(mImpl, ref t, snapshotMode, dataMode, out err))
             {
+                Marshal.FreeHGlobal(t.ptr);
                 throw new BroadcastToolkitException("Subscribe call failed");
             }
             Marshal.FreeHGlobal(t.ptr);
@@ -532,6 +536,7 @@ namespace CyveLia.Datafeed
             IntPtr err;
             if (!FEConsumer_unsubscribe(mImpl, ref t, out err))
             {
+                Marshal.FreeHGlobal(t.ptr);
                 throw new BroadcastToolkitException("Unsubscribe call for topic \"" + topic + "\" failed");
             }
             Marshal.FreeHGlobal(t.ptr);
@@ -546,6 +551,8 @@ namespace CyveLia.Datafeed
             IntPtr error;
             if (!FEConsumer_request_file(mImpl, ref fn, out fileContents, out fileSize, out error))
             {
+                FEConsumer_delete_string(fileContents);
+                Marshal.FreeHGlobal(fn.ptr);
                 throw new BroadcastToolkitException("RequestFile call for file \"" + filename + "\" failed");
             }
             contentsOut = "";
@@ -569,6 +576,7 @@ namespace CyveLia.Datafeed
             var e = new System.DateTimeOffset(endTime);
             if (!FEConsumer_recover(mImpl, ref t, b.ToUnixTimeSeconds(), e.ToUnixTimeSeconds(), dataMode, out err))
             {
+                Marshal.FreeHGlobal(t.ptr);
                 throw new BroadcastToolkitException("Recover for topic " + topic + " failed");
             }
             Marshal.FreeHGlobal(t.ptr);
@@ -584,10 +592,7 @@ namespace CyveLia.Datafeed
             var k = wrapString(key);
             var c = wrapString(counter);
             var p = wrapString(path);
-            if (!FEConsumer_authenticate_async(mImpl, ref h, ref u, ref s, ref d, ref k, ref c, ref p, forceInput))
-            {
-                throw new BroadcastToolkitException("AuthenticateAsync call (with serial) failed");
-            }
+            bool succeeded = FEConsumer_authenticate_async(mImpl, ref h, ref u, ref s, ref d, ref k, ref c, ref p, forceInput);
             Marshal.FreeHGlobal(h.ptr);
             Marshal.FreeHGlobal(u.ptr);
             Marshal.FreeHGlobal(s.ptr);
@@ -595,6 +600,10 @@ namespace CyveLia.Datafeed
             Marshal.FreeHGlobal(k.ptr);
             Marshal.FreeHGlobal(c.ptr);
             Marshal.FreeHGlobal(p.ptr);
+            if (!succeeded)
+            {
+                throw new BroadcastToolkitException("AuthenticateAsync call (with serial) failed");
+            }
         }
 
         public void AuthenticateAsync(string host, string user, string deviceId, string key, string counter, string path, bool forceInput)
@@ -605,16 +614,17 @@ namespace CyveLia.Datafeed
             var k = wrapString(key);
             var c = wrapString(counter);
             var p = wrapString(path);
-            if (!FEConsumer_authenticate_no_serial_async(mImpl, ref h, ref u, ref d, ref k, ref c, ref p, forceInput))
-            {
-                throw new BroadcastToolkitException("Authenticate Async call (without serial) failed");
-            }
+            bool succeeded = FEConsumer_authenticate_no_serial_async(mImpl, ref h, ref u, ref d, ref k, ref c, ref p, forceInput);
             Marshal.FreeHGlobal(h.ptr);
             Marshal.FreeHGlobal(u.ptr);
             Marshal.FreeHGlobal(d.ptr);
             Marshal.FreeHGlobal(k.ptr);
             Marshal.FreeHGlobal(c.ptr);
             Marshal.FreeHGlobal(p.ptr);
+            if (!succeeded)
+            {
+                throw new BroadcastToolkitException("Authenticate Async call (without serial) failed");
+            }
         }
 
         public void ConnectAsync()
@@ -654,6 +664,7 @@ namespace CyveLia.Datafeed
             var t = wrapString(topic);
             if (!FEConsumer_subscribe_async(mImpl, ref t, snapshotMode, dataMode))
             {
+                Marshal.FreeHGlobal(t.ptr);
                 throw new BroadcastToolkitException("SubscribeAsync call failed");
             }
             Marshal.FreeHGlobal(t.ptr);
@@ -664,6 +675,7 @@ namespace CyveLia.Datafeed
             var t = wrapString(topic);
             if (!FEConsumer_unsubscribe_async(mImpl, ref t))
             {
+                Marshal.FreeHGlobal(t.ptr);
                 throw new BroadcastToolkitException("UnsubscribeAsync call failed");
             }
             Marshal.FreeHGlobal(t.ptr);
@@ -674,6 +686,7 @@ namespace CyveLia.Datafeed
             var fn = wrapString(filename);
             if (!FEConsumer_request_file_async(mImpl, ref fn))
             {
+                Marshal.FreeHGlobal(fn.ptr);
                 throw new BroadcastToolkitException("RequestFileAsync call failed");
             }
             Marshal.FreeHGlobal(fn.ptr);
@@ -686,6 +699,7 @@ namespace CyveLia.Datafeed
             var e = new System.DateTimeOffset(endTime);
             if (!FEConsumer_recover_async(mImpl, ref t, b.ToUnixTimeSeconds(), e.ToUnixTimeSeconds(), dataMode))
             {
+                Marshal.FreeHGlobal(t.ptr);
                 throw new BroadcastToolkitException("RecoverAsync for topic " + topic + " failed");
             }
             Marshal.FreeHGlobal(t.ptr);
@@ -811,7 +825,7 @@ namespace CyveLia.Datafeed
                 }
                 catch (CyveLia.Datafeed.MD.MessageException e)
                 {
-                    throw new BroadcastToolkitException("Failed to create MD Message object from pointer", e);
+                    LogError("Failed to create MD Message object from pointer: " + e.Message);
                 }
             }
         }

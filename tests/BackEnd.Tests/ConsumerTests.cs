@@ -109,6 +109,25 @@ public class ConsumerTests
     }
 
     [Fact]
+    public void LoggingCallbackMessagesCarryTheirSubSecondTime()
+    {
+        using var server = new BroadcastServer();
+        var times = new ConcurrentQueue<(int Milliseconds, int Microseconds)>();
+        FEConsumer.LoggingCb = message => times.Enqueue((message.Milliseconds, message.Microseconds));
+        try
+        {
+            using var consumer = LoggedIn(server);
+        }
+        finally
+        {
+            FEConsumer.LoggingCb = null;
+        }
+
+        Assert.True(times.Count >= 3);
+        Assert.All(times, time => Assert.Equal(time.Microseconds / 1000, time.Milliseconds));
+    }
+
+    [Fact]
     public void SilentServerIsDroppedAfterTheHeartbeatTimeout()
     {
         using var server = new BroadcastServer();

@@ -170,6 +170,7 @@ namespace CyveLia.Datafeed
                 if (sourceMap.ContainsKey(topicPrefix))
                 {
                     // topic already registered
+                    queueInfo.queue.Close();
                     return new Error(Error.ErrorCode.FE_E_INVAL,
                                      "Callback for [" + topicPrefix +
                                      " already registered");
@@ -273,6 +274,7 @@ namespace CyveLia.Datafeed
                                      queueInfo.topicPrefix + "] not found");
                 }
 
+                queueInfo.queue.Close();
                 return Error.NoError;
             }
         }

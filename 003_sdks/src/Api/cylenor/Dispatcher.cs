@@ -39,12 +39,17 @@ namespace CyveLia.Datafeed
                 return Error.NoError;
             }
 
+            Error result = Error.NoError;
             foreach (Socket fd in fds)
             {
-                ((DispatchHandler)mSocketMapForPoll[fd])(fd);
+                Error err = ((DispatchHandler)mSocketMapForPoll[fd])(fd);
+                if (result == Error.NoError)
+                {
+                    result = err;
+                }
             }
 
-            return Error.NoError;
+            return result;
         }
 
         public bool AddFD(Socket fd, DispatchHandler handler)

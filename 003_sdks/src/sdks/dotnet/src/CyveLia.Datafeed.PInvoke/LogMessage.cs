@@ -122,7 +122,7 @@ namespace CyveLia.Datafeed
         {
             get
             {
-                return Time.Millisecond;
+                return Microseconds / 1000;
             }
         }
 

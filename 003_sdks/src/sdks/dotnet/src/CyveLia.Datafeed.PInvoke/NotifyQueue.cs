@@ -87,6 +87,19 @@ namespace CyveLia.Datafeed
         }
 
         /// <summary>
+        ///  Stops the timer and closes both sockets once the queue is no longer used
+        /// </summary>
+        public void Close()
+        {
+			lock (mLock)
+			{
+				mTimer.Stop();
+				mNotifySocket.Close();
+				mDrainSocket.Close();
+			}
+        }
+
+        /// <summary>
         ///  Puts an item in the queue
         /// </summary>
         /// <param name="item"></param>
@@ -243,6 +256,7 @@ namespace CyveLia.Datafeed
                     // if it's the match we expect, use it as our draining socket
                     if (receivedConnection.RemoteEndPoint.Equals(mNotifySocket.LocalEndPoint))
                     {
+                        mDrainSocket.Close();
                         mDrainSocket = receivedConnection;
                         tempSocket.Close();
                         connectionCompleted.Set();
