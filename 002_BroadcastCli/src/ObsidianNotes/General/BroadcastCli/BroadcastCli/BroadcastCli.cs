@@ -301,7 +301,7 @@ class BroadcastCli
 					break;
 				}
 				int numSec;
-				if (!Int32.TryParse(command[1], out numSec))
+				if (!Int32.TryParse(command[1], out numSec) || numSec < 0 || numSec > Int32.MaxValue / 1000)
 				{
 					numSec = 0;
 				}
@@ -610,7 +610,7 @@ class BroadcastCli
 				}
 				catch (MessageException ex)
 				{
-					continue;
+					break;
 				}
 				break;
 			case FieldType.INT64:
@@ -621,7 +621,7 @@ class BroadcastCli
 				}
 				catch (MessageException ex)
 				{
-					continue;
+					break;
 				}
 				break;
 			case FieldType.FLOAT:
@@ -632,7 +632,7 @@ class BroadcastCli
 				}
 				catch (MessageException ex)
 				{
-					continue;
+					break;
 				}
 				break;
 			case FieldType.DOUBLE:
@@ -643,7 +643,7 @@ class BroadcastCli
 				}
 				catch (MessageException ex)
 				{
-					continue;
+					break;
 				}
 				break;
 			case FieldType.STRING:
@@ -654,7 +654,7 @@ class BroadcastCli
 				}
 				catch (MessageException ex)
 				{
-					continue;
+					break;
 				}
 				break;
 			case FieldType.EPOCH_NS:
@@ -665,7 +665,7 @@ class BroadcastCli
 				}
 				catch (MessageException ex)
 				{
-					continue;
+					break;
 				}
 				break;
 			case FieldType.CHAR:
@@ -676,7 +676,7 @@ class BroadcastCli
 				}
 				catch (MessageException ex)
 				{
-					continue;
+					break;
 				}
 				break;
 			case FieldType.BUFFER:
@@ -687,7 +687,7 @@ class BroadcastCli
 				}
 				catch (MessageException ex)
 				{
-					continue;
+					break;
 				}
 				break;
 			default:
