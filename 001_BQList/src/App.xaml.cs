@@ -261,6 +261,7 @@ namespace BQList
             else
             {
                 mContinueDispatching = false;
+                mDispatchThread?.Join();
                 Subscriptions.Clear();
                 isMsgLoggingOn = false;
                 isPaused = false;
@@ -291,8 +292,10 @@ namespace BQList
             Socket sock;
 			Error err = mConsumer.RegisterCallback(topic, this.OnMessage, out sock);
 
-            if (err != Error.NoError)
+            if (err != Error.NoError && mConsumer.GetNotifySocket(topic, out sock) != Error.NoError)
             {
+                errMsg(err, "register callback");
+                return false;
             }
 
             err = mConsumer.Subscribe(topic, snap, dataMode);
@@ -311,8 +314,14 @@ namespace BQList
 
         void clearDataRows()
         {
-            mRowMap.Clear();
-            RowList.Clear();
+            lock (_rowMapLock)
+            {
+                mRowMap.Clear();
+                lock (_rowListLock)
+                {
+                    RowList.Clear();
+                }
+            }
         }
 
         internal void unsubscribeSingle(string topic)
@@ -360,7 +369,7 @@ namespace BQList
             try
             {
                 //check if list is empty first
-                if (RowList.Count == 0)
+                if (Subscriptions.Count == 0)
                     return;
 
                 using (StreamWriter  sw = File.CreateText(path))
@@ -385,12 +394,15 @@ namespace BQList
 
                         //Append data from each dictionary in a new line
                         //with leading topic-symbol.
-                        foreach (var mitem in mRowMap)
+                        lock (_rowMapLock)
                         {
-                            sb.Append(mitem.Key);
-                            foreach (var field in headFields)
-                                sb.Append(string.Format("\t{0}", mitem.Value[field]));
-                            sb.AppendLine();
+                            foreach (var mitem in mRowMap)
+                            {
+                                sb.Append(mitem.Key);
+                                foreach (var field in headFields)
+                                    sb.Append(string.Format("\t{0}", mitem.Value[field]));
+                                sb.AppendLine();
+                            }
                         }
                         sw.Write(sb.ToString());
                     }
@@ -525,11 +537,18 @@ namespace BQList
                     topic,
                     sprintMsg(msg).Replace("\n", "\n\t")));
 
-            if (!mRowMap.TryGetValue(topic, out BQData row))
+            BQData row;
+            lock (_rowMapLock)
             {
-                row = new BQData();
-                mRowMap[topic] = row;
-                RowList.Add(row);
+                if (!mRowMap.TryGetValue(topic, out row))
+                {
+                    row = new BQData();
+                    mRowMap[topic] = row;
+                    lock (_rowListLock)
+                    {
+                        RowList.Add(row);
+                    }
+                }
             }
 
             loadFields(msg, row);

@@ -120,7 +120,7 @@ namespace BQList
           args_dict["serial"] = loginInfo[1];
           args_dict["host"] = loginInfo[2];
 
-          getOTPfile(args_dict);
+          if (!getOTPfile(args_dict)) return;
           
           if (app.connectAndLogin(args_dict))
           {
@@ -159,7 +159,7 @@ namespace BQList
       }
     }
 
-    void getOTPfile(Dictionary<string, string> args)
+    bool getOTPfile(Dictionary<string, string> args)
     {
       var dlg = new Microsoft.Win32.OpenFileDialog();
       dlg.DefaultExt = ".data"; // Required file extension 
@@ -173,12 +173,14 @@ namespace BQList
         dlg.ShowDialog();
       }
 
+      if (dlg.FileName.Length == 0) return false; // dialog cancelled
       int idx = dlg.FileName.LastIndexOf('\\');
       args["path"] = dlg.FileName.Substring(0, idx);
       args["deviceID"] = dlg.FileName.Substring(idx + 1);
-      args["deviceID"] = args["deviceID"].Substring(0, args["deviceID"].LastIndexOf('.'));
+      args["deviceID"] = Path.GetFileNameWithoutExtension(args["deviceID"]);
 
       writeRegistry(OTP_PATH_REGKEY, args["path"], 1);
+      return true;
     }
 
     void disconnectButtonClick(object sender, RoutedEventArgs args)
@@ -289,7 +291,7 @@ namespace BQList
     List<KeyValuePair<string, string>> readRegistry(string key, int max)
     {
       var cbList = new List<KeyValuePair<string, string>>();
-      RegistryKey rKeyUrl = Registry.CurrentUser.CreateSubKey(key);
+      using RegistryKey rKeyUrl = Registry.CurrentUser.CreateSubKey(key);
       Int32 count = 0;
       foreach (String regValName in rKeyUrl.GetValueNames())
       {
@@ -312,7 +314,7 @@ namespace BQList
       try
       {
         var stringList = new List<string>();
-        RegistryKey rKeyUrl = Registry.CurrentUser.CreateSubKey(key);
+        using RegistryKey rKeyUrl = Registry.CurrentUser.CreateSubKey(key);
         var temp = (string)rKeyUrl.GetValue("item1");
         int count = 0;
         if (temp == value)
@@ -348,7 +350,7 @@ namespace BQList
         rKeyUrl.SetValue("item1", value);
         for (int i = 0; i < stringList.Count; i++)
         {
-          if (i == max) // max number of items to save in the registry
+          if (i + 1 == max) // max number of items to save in the registry
           {
             break;
           }
@@ -364,7 +366,7 @@ namespace BQList
 
     void writeRegistry(string key, List<KeyValuePair<string, string>> values)
     {
-      RegistryKey rKeyUrl = Registry.CurrentUser.CreateSubKey(key);
+      using RegistryKey rKeyUrl = Registry.CurrentUser.CreateSubKey(key);
       foreach (string keyname in rKeyUrl.GetValueNames())
       {
         rKeyUrl.DeleteValue(keyname);
@@ -422,12 +424,12 @@ namespace BQList
     {
       dataGridList.ItemsSource = app.RowList;
       var bq_var = new KeyValuePair<string, int>[m_broadcast_columns.Count];
-      // Need to rearrange the columns based on saved indices.
-      foreach (var column_set in m_broadcast_columns)
+      // Need to rearrange the columns based on saved indices; stale or repeated indices keep their order.
+      int index = 0;
+      foreach (var column_set in m_broadcast_columns.OrderBy(column => int.Parse(column.Value.Split(',')[1])))
       {
         int size = int.Parse(column_set.Value.Split(',')[0]);
-        int index = int.Parse(column_set.Value.Split(',')[1]);
-        bq_var[index] = new KeyValuePair<string, int>(column_set.Key, size);
+        bq_var[index++] = new KeyValuePair<string, int>(column_set.Key, size);
       }
 
       foreach (var pair in bq_var)
@@ -462,7 +464,7 @@ namespace BQList
         logger.Info("Saving Column state for next run");
 
         Registry.CurrentUser.DeleteSubKey(BQ_COL_REGKEY);
-        RegistryKey rKeyUrl = Registry.CurrentUser.CreateSubKey(BQ_COL_REGKEY);
+        using RegistryKey rKeyUrl = Registry.CurrentUser.CreateSubKey(BQ_COL_REGKEY);
         foreach (DataGridTextColumn col in dataGridList.Columns)
           rKeyUrl.SetValue(col.Header.ToString().Replace("__","_"),
                            string.Format("{0},{1}", col.MinWidth, col.DisplayIndex));
@@ -524,7 +526,7 @@ namespace BQList
 
     void canExecSave(object sender, System.Windows.Input.CanExecuteRoutedEventArgs e) 
     {
-      e.CanExecute = app.RowList.Count > 0;
+      e.CanExecute = app.Subscriptions.Count > 0;
     }
 
     void fileSave(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
