@@ -94,6 +94,7 @@ namespace CyveLia.Datafeed
 			lock (mLock)
 			{
 				mTimer.Stop();
+				mNotified = true; // a late Push or timer tick sends nothing on the closed socket
 				mNotifySocket.Close();
 				mDrainSocket.Close();
 			}
