@@ -47,7 +47,7 @@ namespace BQList
 
         internal bool isPaused = false;
         internal bool isMsgLoggingOn = false;
-        StreamWriter mIntLogger;
+        StreamWriter mMsgLogger;
 
         internal const string DEFAULT_FIELD_VAL = "#NA";
 
@@ -229,8 +229,8 @@ namespace BQList
             if (isMsgLoggingOn)
             {
                 string filepath = string.Format("{0}msgdump_{1}", AppDomain.CurrentDomain.BaseDirectory, System.DateTime.Now.ToString("dd-MM-yyyy-HHmmss"));
-                mIntLogger = File.CreateText(filepath);
-                mIntLogger.AutoFlush = true;
+                mMsgLogger = File.CreateText(filepath);
+                mMsgLogger.AutoFlush = true;
             }
 
             //Start message dispatching in a different thread
@@ -266,11 +266,11 @@ namespace BQList
                 isMsgLoggingOn = false;
                 isPaused = false;
                 clearDataRows();
-                if (mIntLogger != null)
+                if (mMsgLogger != null)
                 {
-                    mIntLogger.Close();
-                    mIntLogger.Dispose();
-                    mIntLogger = null;
+                    mMsgLogger.Close();
+                    mMsgLogger.Dispose();
+                    mMsgLogger = null;
                 }
             }
         }
@@ -531,7 +531,7 @@ namespace BQList
                 return;
 
             if (isMsgLoggingOn)
-                mIntLogger.WriteLine(
+                mMsgLogger.WriteLine(
                     string.Format("[{0}] RECEIVED: Topic [{1}]\nMessage Body =>{2}\n",
                     System.DateTime.Now.ToString(),
                     topic,

@@ -77,12 +77,12 @@ static Field *typed(void *m, uint16_t fid, int type)
     return f && f->type == type ? f : NULL;
 }
 
-void *MD_mInt_new(void) { return calloc(1, sizeof(Message)); }
+void *MD_Message_new(void) { return calloc(1, sizeof(Message)); }
 
 void *MD_Message_copy(const void *src)
 {
     const Message *s = src;
-    Message *m = MD_mInt_new();
+    Message *m = MD_Message_new();
     for (size_t i = 0; m && i < s->count; i++)
         put(m, s->fields[i].fid, s->fields[i].type, s->fields[i], false);
     return m;

@@ -7,7 +7,7 @@
 
 typedef struct { char *ptr; uint16_t size; } MDString;
 
-void *MD_mInt_new(void);
+void *MD_Message_new(void);
 void *MD_Message_copy(const void *m);
 void MD_Message_delete(void *m);
 bool MD_Message_exists(void *m, uint16_t fid);

@@ -504,7 +504,7 @@ static void handle_message(Consumer *c, char **parts, int n)
     int source = atoi(parts[1]);
     if (source < 0 || source >= SRC_COUNT)
         return;
-    void *msg = MD_mInt_new();
+    void *msg = MD_Message_new();
     for (int i = 3; i < n; i++) {
         char *type_start = strchr(parts[i], ':');
         char *value = type_start ? strchr(type_start + 1, ':') : NULL;

@@ -11,7 +11,7 @@ namespace CyveLia.Datafeed.MD
 
         // wrapper around functions in the C wrapper for libmd_message
         [DllImport("libmd_message_c_wrapper")]
-        private static extern IntPtr MD_mInt_new();
+        private static extern IntPtr MD_Message_new();
         [DllImport("libmd_message_c_wrapper")]
         private static extern void MD_Message_delete(IntPtr m);
         [DllImport("libmd_message_c_wrapper")]
@@ -128,7 +128,7 @@ namespace CyveLia.Datafeed.MD
         // creates a new, empty message
         public Message()
         {
-            mImpl = MD_mInt_new();
+            mImpl = MD_Message_new();
             if (mImpl == System.IntPtr.Zero)
             {
                 throw new MessageException("Unable to create new empty message");
