@@ -128,8 +128,7 @@ namespace CyveLia.Datafeed
                 {
                     throw new BroadcastToolkitException("Get call for Error property failed");
                 }
-                var annotations = new Error(errorOut);
-                return annotations;
+                return new Error(errorOut);
             }
         }
 
@@ -156,8 +155,7 @@ namespace CyveLia.Datafeed
                     throw new BroadcastToolkitException("Get call for ID property failed");
                 }
 
-                var guid_out = new Guid(ustr_id_out.ToString());
-                return guid_out;
+                return new Guid(ustr_id_out.ToString());
             }
         }
 

@@ -73,7 +73,7 @@ namespace CyveLia.Datafeed
             var un = wrapString(filename);
             IntPtr err;
             FEConsumer_log_open(ref un, append, out err);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(un.ptr);
+            Marshal.FreeHGlobal(un.ptr);
             return new Error(err);
         }
 
@@ -473,8 +473,7 @@ namespace CyveLia.Datafeed
             {
                 throw new BroadcastToolkitException("Authenticate call (without serial) failed");
             }
-            Error er = new Error(err);
-            return er;
+            return new Error(err);
         }
 
         public Error Connect()
@@ -745,7 +744,7 @@ namespace CyveLia.Datafeed
             {
                 throw new BroadcastToolkitException("Unable to swap queues");
             }
-            for (ulong a = (ulong)0; a < numMessages; ++a)
+            for (ulong a = 0; a < numMessages; ++a)
             {
                 IntPtr ip = Marshal.ReadIntPtr(messages, (int)a * Marshal.SizeOf(typeof(IntPtr)));  // ToolkitMessage**
                 queue.Enqueue(new ToolkitMessageHandle(ip));

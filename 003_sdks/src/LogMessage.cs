@@ -112,9 +112,7 @@ namespace CyveLia.Datafeed
 				{
 					throw new BroadcastToolkitException("Get call for Time property failed");
 				}
-                var dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                dateTime = dateTime.AddSeconds(seconds);
-                return dateTime.ToLocalTime();
+                return DateTime.UnixEpoch.AddSeconds(seconds).ToLocalTime();
             }
         }
 

@@ -236,8 +236,8 @@ namespace CyveLia.Datafeed
                 ManualResetEvent connectionCompleted = new ManualResetEvent(false);
                 
                 // End points for the initial connection to localhost
-                IPEndPoint serverEndPoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 0);
-                IPEndPoint clientEndPoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 0);
+                IPEndPoint serverEndPoint = new IPEndPoint(IPAddress.Loopback, 0);
+                IPEndPoint clientEndPoint = new IPEndPoint(IPAddress.Loopback, 0);
 
                 // Create and bind a listening socket
                 Socket tempSocket = new Socket(SocketType.Stream, ProtocolType.Tcp);

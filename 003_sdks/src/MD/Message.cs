@@ -507,8 +507,7 @@ namespace CyveLia.Datafeed.MD
             {
                 Marshal.WriteInt16(d, i * 2, (short)fids[i]);
             }
-            UInt64 fids_length = (UInt64)fids.Length;
-            bool result = MD_Message_erase_array(mImpl, d, fids_length);
+            bool result = MD_Message_erase_array(mImpl, d, (UInt64)fids.Length);
             Marshal.FreeHGlobal(d);
             if (!result)
             {
