@@ -523,7 +523,7 @@ class BroadcastCli
 	private void OnMessage(string topic, MD.Message msg)
 	{
 		CheckForGaps(topic, msg);
-		long timeReceived = (long) DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalMilliseconds;
+		long timeReceived = (long) DateTime.UtcNow.Subtract(DateTime.UnixEpoch).TotalMilliseconds;
 		try
 		{
 			char updateType = msg.GetChar(MessageFields.UPDATE_TYPE);
@@ -585,7 +585,7 @@ class BroadcastCli
 	{
 		if (mPrintMessages)
 		{
-			long timeReceived = (long) DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalMilliseconds;
+			long timeReceived = (long) DateTime.UtcNow.Subtract(DateTime.UnixEpoch).TotalMilliseconds;
 			PrintMessage(topic, timeReceived, msg);
 		}
 		Interlocked.Increment(ref mMessageCount);
@@ -1350,7 +1350,7 @@ class BroadcastCli
 		switch (result.Tag)
 		{
 		case ParserResultType.Parsed:
-			BroadcastCli bft = new BroadcastCli();
+			BroadcastCli cli = new BroadcastCli();
 			Parsed<Options> parsed = (Parsed<Options>)result;
 			Options options = parsed.Value;
 			if (options.Help)
@@ -1369,7 +1369,7 @@ class BroadcastCli
 			{
 				dispatchPrefixes = new List<string>(options.DispatchPrefixes);
 			}
-			bft.Start(options.ConsoleLogging, options.PrintGaps, options.PrintMessages, options.IterateMessages, inputs, dispatchPrefixes, options.SlowThreshold);
+			cli.Start(options.ConsoleLogging, options.PrintGaps, options.PrintMessages, options.IterateMessages, inputs, dispatchPrefixes, options.SlowThreshold);
 			break;
 		}
 	}
