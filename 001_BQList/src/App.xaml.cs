@@ -280,7 +280,7 @@ namespace BQList
         /// </summary>
         internal bool subscribe(string topic, FEConsumer.SnapshotMode snapMode)
         {
-            // DataMode.BATCH is recommended and is the default if datamode is not specified.
+            // DataMode.DELAYED is recommended and is the default if datamode is not specified.
             return subscribe(topic, snapMode, FEConsumer.DataMode.DELAYED);
         }
 
@@ -463,26 +463,19 @@ namespace BQList
                 switch(fld.type)
                 {
                     case BroadcastFieldType.INT:
-                        var tmpInt = msg.GetInt(fldid);
-                        return tmpInt.ToString();
+                        return msg.GetInt(fldid).ToString();
                     case BroadcastFieldType.INT64:
-                        var tmpInt64 = msg.GetInt64(fldid);
-                        return tmpInt64.ToString();
+                        return msg.GetInt64(fldid).ToString();
                     case BroadcastFieldType.FLOAT:
-                        var tmpFloat = msg.GetFloat(fldid);
-                        return tmpFloat.ToString();
+                        return msg.GetFloat(fldid).ToString();
                     case BroadcastFieldType.DOUBLE:
-                        var tmpDouble = msg.GetDouble(fldid);
-                        return tmpDouble.ToString();
+                        return msg.GetDouble(fldid).ToString();
                     case BroadcastFieldType.STRING:
-                        var tmpString = msg.GetString(fldid);
-                        return tmpString;
+                        return msg.GetString(fldid);
                     case BroadcastFieldType.EPOCH_NSEC:
-                        var tmpDatetime = msg.GetEpochNS(fldid);
-                        return tmpDatetime.GetEpochInMilliseconds().ToString();
+                        return msg.GetEpochNS(fldid).GetEpochInMilliseconds().ToString();
                     case BroadcastFieldType.CHAR:
-                        var tmpChar = msg.GetChar(fldid);
-                        return tmpChar.ToString();
+                        return msg.GetChar(fldid).ToString();
                     case BroadcastFieldType.BUFFER:
                         var tmpBuff = msg.GetBuffer(fldid);
                         return Encoding.UTF8.GetString(tmpBuff, 0, tmpBuff.Length);
@@ -558,12 +551,10 @@ namespace BQList
         internal void loadFields(Message msg, BQData data)
         {
             ushort[] fldList = msg.GetFieldIds();
-            var str = "";
             foreach (var fldid in fldList)
             {
                 var field = mFieldMap.GetField(fldid);
-                str = getMsgFieldValue(field, msg);
-                data[field.name] = str;
+                data[field.name] = getMsgFieldValue(field, msg);
             }
         }
 

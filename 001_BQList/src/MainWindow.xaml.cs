@@ -155,7 +155,7 @@ namespace BQList
       }
       catch (Exception ex)
       {
-        System.Windows.MessageBox.Show("Error: " + ex.Message.ToString());
+        System.Windows.MessageBox.Show("Error: " + ex.Message);
       }
     }
 
@@ -192,7 +192,7 @@ namespace BQList
       }
       catch (Exception ex)
       {
-        logger.Error(ex.Message.ToString());
+        logger.Error(ex.Message);
       }
     }
 
@@ -244,7 +244,7 @@ namespace BQList
       }
       catch (Exception e)
       {
-        logger.Error(e.Message.ToString());
+        logger.Error(e.Message);
       }
     }
 
@@ -257,7 +257,7 @@ namespace BQList
       }
       catch (Exception e)
       {
-        logger.Error(e.Message.ToString());
+        logger.Error(e.Message);
       }
     }
 
@@ -339,7 +339,7 @@ namespace BQList
         count = 0;
         while (count < stringList.Count)
         {
-          if (stringList[count].ToString() == value)
+          if (stringList[count] == value)
           {
             stringList.RemoveAt(count);
             count = 0; // reset and start over
@@ -354,13 +354,13 @@ namespace BQList
           {
             break;
           }
-          rKeyUrl.SetValue("item" + (i + 2).ToString(), stringList[i].ToString());
+          rKeyUrl.SetValue("item" + (i + 2).ToString(), stringList[i]);
         }
 
       }
       catch (Exception ex)
       {
-        logger.Error(ex.Message.ToString());
+        logger.Error(ex.Message);
       }
     }
 
@@ -371,11 +371,9 @@ namespace BQList
       {
         rKeyUrl.DeleteValue(keyname);
       }
-      int count = 1;
       foreach (var item in values)
       {
         rKeyUrl.SetValue(item.Key, item.Value);
-        count++;
       }
     }
 
@@ -387,7 +385,7 @@ namespace BQList
 
     void addRemCol(string colHeader, bool addCol)
     {
-      var hdr = colHeader.ToString().Replace("__","_");
+      var hdr = colHeader.Replace("__","_");
       if (addCol)
       {
         DataGridLengthConverter converter = new DataGridLengthConverter();
@@ -423,16 +421,16 @@ namespace BQList
     void createColumns()
     {
       dataGridList.ItemsSource = app.RowList;
-      var bq_var = new KeyValuePair<string, int>[m_broadcast_columns.Count];
+      var orderedColumns = new KeyValuePair<string, int>[m_broadcast_columns.Count];
       // Need to rearrange the columns based on saved indices; stale or repeated indices keep their order.
       int index = 0;
       foreach (var column_set in m_broadcast_columns.OrderBy(column => int.Parse(column.Value.Split(',')[1])))
       {
         int size = int.Parse(column_set.Value.Split(',')[0]);
-        bq_var[index++] = new KeyValuePair<string, int>(column_set.Key, size);
+        orderedColumns[index++] = new KeyValuePair<string, int>(column_set.Key, size);
       }
 
-      foreach (var pair in bq_var)
+      foreach (var pair in orderedColumns)
       {
         var hdr = pair.Key;
         DataGridLengthConverter converter = new DataGridLengthConverter();
@@ -471,7 +469,7 @@ namespace BQList
       }
       catch (Exception ex)
       {
-        logger.Error(ex.Message.ToString());
+        logger.Error(ex.Message);
       }
     }
     
@@ -631,7 +629,7 @@ namespace BQList
       {
         var data_item = value as Dictionary<string, string>;
         var key = parameter as string;
-        if (!data_item.ContainsKey(key)) return "#NA";
+        if (!data_item.ContainsKey(key)) return App.DEFAULT_FIELD_VAL;
         return data_item[key];
       }
       public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
